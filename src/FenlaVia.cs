@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Threading;
 
@@ -57,6 +58,8 @@ public sealed class FenlaVia : ServiceBase
         ThreadPool.QueueUserWorkItem(delegate { StartAgent(); });
     }
 
+    // Synchronized with StopAgent, so a stop waits for a start in progress and then ends its agent.
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private void StartAgent()
     {
         // Also guards retries already queued by the timer or thread pool after StopAgent set the
@@ -95,6 +98,7 @@ public sealed class FenlaVia : ServiceBase
             info.EnvironmentVariables["RALVONO_AGENT_CONFIG"] = ConfigPath;
             info.EnvironmentVariables["RALVONO_AGENT_DB"] = DbPath;
 
+            try { if (agent != null) agent.Dispose(); } catch { }
             agent = new Process();
             agent.StartInfo = info;
             // Without EnableRaisingEvents the Exited handler never fires and the agent is not
@@ -173,6 +177,7 @@ public sealed class FenlaVia : ServiceBase
         base.OnShutdown();
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private void StopAgent(string reason)
     {
         // Set first so the Exited handler and any pending timer callback skip the restart.
