@@ -148,9 +148,8 @@ public sealed class FenlaVia : ServiceBase
     {
         try
         {
-            string taskkill = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "taskkill.exe");
             ProcessStartInfo info = new ProcessStartInfo();
-            info.FileName = taskkill;
+            info.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "taskkill.exe");
             // /T ends the agent's child processes too and /F forces it; waits at most 5 seconds.
             info.Arguments = "/PID " + pid + " /T /F";
             info.UseShellExecute = false;
@@ -188,8 +187,7 @@ public sealed class FenlaVia : ServiceBase
         {
             if (agent != null && !agent.HasExited)
             {
-                int pid = agent.Id;
-                KillProcessTree(pid);
+                KillProcessTree(agent.Id);
                 // Bounded wait so stop or shutdown cannot hang on an agent that does not exit.
                 try { agent.WaitForExit(5000); } catch { }
             }
