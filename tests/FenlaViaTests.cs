@@ -45,10 +45,16 @@ public sealed class FenlaViaTests : IDisposable
         typeof(FenlaVia).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
     }
 
+    // Read by another process: under Mono, this process holding a log open makes the service's next write to it fail.
     private static string Read(string name)
     {
         string file = Path.Combine(LogsPath, name);
-        return File.Exists(file) ? File.ReadAllText(file) : "";
+        if (!File.Exists(file)) return "";
+        ProcessStartInfo info = new ProcessStartInfo("cat", file) { UseShellExecute = false, RedirectStandardOutput = true };
+        using (Process cat = Process.Start(info))
+        {
+            return cat.StandardOutput.ReadToEnd();
+        }
     }
 
     private static bool WaitFor(Func<bool> condition, int seconds)
